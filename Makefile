@@ -1,0 +1,27 @@
+# Builds the setup program with Debian's Mono; the payload's launcher is a stand-in from stubs/.
+MCS = mcs -sdk:4.8-api
+EXE = bin/ProjectGSetup.exe
+
+all: $(EXE)
+
+$(EXE): src/ProjectGSetup.cs bin/payload.zip src/project-g-logo.png
+	$(MCS) -target:winexe -r:System.Windows.Forms -r:System.Drawing -r:System.IO.Compression \
+		-resource:bin/payload.zip,payload.zip -resource:src/project-g-logo.png,project-g-logo.png -out:$@ src/ProjectGSetup.cs
+
+# The launcher goes into the payload under the file name that the installer uses.
+bin/SDGO-Launcher.exe: stubs/launcher.cs
+	mkdir -p bin
+	$(MCS) -out:$@ $<
+
+# -j puts both entries at the zip's root, with no folder entries.
+bin/payload.zip: bin/SDGO-Launcher.exe src/payload/launcher-config.json
+	rm -f $@
+	zip -jq $@ $^
+
+check: all
+	bash tests/run.sh
+
+run: all
+	mono $(EXE)
+
+.PHONY: all check run
