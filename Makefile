@@ -1,8 +1,9 @@
-# Builds the setup program with Debian's Mono; the payload's launcher is a stand-in from stubs/.
+# Builds the setup program with Debian's Mono; the payload's launcher and the shell's link object
+# (bin/libole32.so, which Mono finds on LD_LIBRARY_PATH) are stand-ins from stubs/.
 MCS = mcs -sdk:4.8-api
 EXE = bin/ProjectGSetup.exe
 
-all: $(EXE)
+all: $(EXE) bin/libole32.so
 
 $(EXE): src/ProjectGSetup.cs bin/payload.zip src/project-g-logo.png
 	$(MCS) -target:winexe -r:System.Windows.Forms -r:System.Drawing -r:System.IO.Compression \
@@ -18,10 +19,14 @@ bin/payload.zip: bin/SDGO-Launcher.exe src/payload/launcher-config.json
 	rm -f $@
 	zip -jq $@ $^
 
+bin/libole32.so: stubs/ole32.c
+	mkdir -p bin
+	cc -shared -fPIC -o $@ $<
+
 check: all
 	bash tests/run.sh
 
 run: all
-	mono $(EXE)
+	LD_LIBRARY_PATH=bin mono $(EXE)
 
 .PHONY: all check run
