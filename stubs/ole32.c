@@ -81,9 +81,7 @@ static char *utf8(const uint16_t *text)
     return out;
 }
 
-static HRESULT link_query_interface(Link *self, const GUID *iid, void **out) { return query_interface(self, iid, out); }
 static uint32_t link_add_ref(Link *self) { return ++self->references; }
-static uint32_t link_release(Link *self) { return release(self); }
 static HRESULT set_description(Link *self, const uint16_t *text) { return copy(&self->description, text); }
 static HRESULT set_working_directory(Link *self, const uint16_t *path) { return copy(&self->working_directory, path); }
 static HRESULT set_icon_location(Link *self, const uint16_t *path, int index) { self->icon_index = index; return copy(&self->icon_path, path); }
@@ -91,7 +89,7 @@ static HRESULT set_path(Link *self, const uint16_t *path) { return copy(&self->p
 
 /* In the slot order of IShellLinkW in src/ProjectGSetup.cs. */
 static void *shell_link_vtable[] = {
-    link_query_interface, link_add_ref, link_release,
+    query_interface, link_add_ref, release,
     not_implemented /* GetPath */, not_implemented /* GetIDList */, not_implemented /* SetIDList */,
     not_implemented /* GetDescription */, set_description,
     not_implemented /* GetWorkingDirectory */, set_working_directory,
