@@ -32,12 +32,14 @@ typedef struct {
 
 static Link *from_persist_file(void *self) { return (Link *)((char *)self - offsetof(Link, persist_file)); }
 
+static uint32_t add_ref(Link *link) { return ++link->references; }
+
 static HRESULT query_interface(Link *link, const GUID *iid, void **out)
 {
     if (!memcmp(iid, &IID_IUnknown, sizeof(GUID)) || !memcmp(iid, &IID_IShellLinkW, sizeof(GUID))) *out = &link->shell_link;
     else if (!memcmp(iid, &IID_IPersistFile, sizeof(GUID))) *out = &link->persist_file;
     else { *out = NULL; return E_NOINTERFACE; }
-    link->references++;
+    add_ref(link);
     return S_OK;
 }
 
@@ -81,7 +83,6 @@ static char *utf8(const uint16_t *text)
     return out;
 }
 
-static uint32_t link_add_ref(Link *self) { return ++self->references; }
 static HRESULT set_description(Link *self, const uint16_t *text) { return copy(&self->description, text); }
 static HRESULT set_working_directory(Link *self, const uint16_t *path) { return copy(&self->working_directory, path); }
 static HRESULT set_icon_location(Link *self, const uint16_t *path, int index) { self->icon_index = index; return copy(&self->icon_path, path); }
@@ -89,7 +90,7 @@ static HRESULT set_path(Link *self, const uint16_t *path) { return copy(&self->p
 
 /* In the slot order of IShellLinkW in src/ProjectGSetup.cs. */
 static void *shell_link_vtable[] = {
-    query_interface, link_add_ref, release,
+    query_interface, add_ref, release,
     not_implemented /* GetPath */, not_implemented /* GetIDList */, not_implemented /* SetIDList */,
     not_implemented /* GetDescription */, set_description,
     not_implemented /* GetWorkingDirectory */, set_working_directory,
@@ -100,7 +101,7 @@ static void *shell_link_vtable[] = {
 };
 
 static HRESULT file_query_interface(void *self, const GUID *iid, void **out) { return query_interface(from_persist_file(self), iid, out); }
-static uint32_t file_add_ref(void *self) { return ++from_persist_file(self)->references; }
+static uint32_t file_add_ref(void *self) { return add_ref(from_persist_file(self)); }
 static uint32_t file_release(void *self) { return release(from_persist_file(self)); }
 
 static HRESULT save(void *self, const uint16_t *file_name, int remember)
